@@ -22,7 +22,7 @@ internal static class BuildInfo
     /// Lowercase hex digest; Run lowercases it and compares it with Hex output, so the embedded
     /// bytes and the temporary copy must both hash to exactly this value.
     /// </summary>
-    public const string ScriptSha256 = "6fe8f9848ecccf6deff09f082aead006ecae6e69c2c4023953328d69d3953cdf";
+    public const string ScriptSha256 = "924e25ab360e20b0f918832a06155be107fb3f86373ef74668aa9b15562289cd";
     public const string ScriptCommit = "9237485";
 }
 
