@@ -89,7 +89,7 @@ public class ProgramTests : IDisposable
     [Fact]
     public void MaxShowCutsTheListAndExportHoldsEverythingWithTheTimeline()
     {
-        string[] folders = Folders("-MaxShow", "1", "-Export", "all.txt");
+        string[] folders = Folders("-MaxShow", "1", "-Export", "all.txt", "-Report", "report.txt");
         string longLine = "FromBase64String(" + new string('A', 300) + ")";
         string older = Write("SiteDir", "older.aspx", Text(longLine), 2);
         string newer = Write("SiteDir", "newer.aspx", Text("whoami"), 1);
