@@ -22,7 +22,7 @@ internal static class BuildInfo
     /// Lowercase hex digest; Run lowercases it and compares it with Hex output, so the embedded
     /// bytes and the temporary copy must both hash to exactly this value.
     /// </summary>
-    public const string ScriptSha256 = "924e25ab360e20b0f918832a06155be107fb3f86373ef74668aa9b15562289cd";
+    public const string ScriptSha256 = "6f2135fb45f4b390acba093b7baecf3ea638c3dd01176805d89694ab7c6288b0";
     public const string ScriptCommit = "9237485";
 }
 

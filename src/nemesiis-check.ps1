@@ -19,7 +19,8 @@ $Pattern = 'cmd(\.exe)?[ +]+/c|powershell(\.exe)?[ +]+-e|Process\.Start|FromBase
 
 $ErrorActionPreference = 'Stop'
 $TimeFormat = 'yyyy-MM-dd HH:mm:ss'
-$since = (Get-Date).AddDays(-$Days)
+$now = Get-Date
+$since = $now.AddDays(-$Days)
 $shown = New-Object System.Collections.Generic.List[string]
 $full = New-Object System.Collections.Generic.List[string]
 $found = New-Object System.Collections.Generic.List[object]
@@ -72,8 +73,8 @@ function Check-Section([string]$name, [string]$dir, [bool]$iis) {
                 if ($line -notmatch $Pattern) { continue }
                 $time = $file.LastWriteTime
                 if ($iis) {
+                    # Directive lines ('#') and lines without a date and time do not parse, so are left out.
                     $fields = $line.Split(' ')
-                    if ($line.StartsWith('#') -or $fields.Count -lt 2) { continue }
                     if (-not [datetime]::TryParseExact($fields[0] + ' ' + $fields[1], $TimeFormat,
                             [Globalization.CultureInfo]::InvariantCulture,
                             [Globalization.DateTimeStyles]::AssumeUniversal, [ref]$time)) { continue }
@@ -92,10 +93,10 @@ function Check-Section([string]$name, [string]$dir, [bool]$iis) {
 }
 
 Say "Computer: $([Environment]::MachineName)"
-Say "Checked:  $((Get-Date).ToString($TimeFormat))"
+Say "Checked:  $($now.ToString($TimeFormat))"
 Say "Window:   the last $Days days, since $($since.ToString($TimeFormat))"
+$full.Add("Everything found, in full. It contains the attacker's code as text: keep it as a record, never run any of it.")
 $full.AddRange($shown)
-$full.Insert(0, "Everything found, in full. It contains the attacker's code as text: keep it as a record, never run any of it.")
 
 Check-Section 'IIS logs' $LogDir $true
 Check-Section 'ASP.NET temporary files' $AspNetTempDir $false
