@@ -268,15 +268,15 @@ static class Program
         // Unique random folder, so a pre-planted or shared %TEMP% folder cannot be
         // written into or picked up in its place.
         string dir = Path.Combine(Path.GetTempPath(), "welnorix-nemesiis-" + Guid.NewGuid().ToString("N"));
-        string script1 = Path.Combine(dir, ResourceName);
+        string scriptCopy = Path.Combine(dir, ResourceName);
         Directory.CreateDirectory(dir);
         int code;
         try
         {
-            File.WriteAllBytes(script1, script);
+            File.WriteAllBytes(scriptCopy, script);
             // Read the copy that will actually run and hash exactly that, keeping the
             // file open so it cannot be swapped between the check and the run.
-            using (FileStream fs = new FileStream(script1, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (FileStream fs = new FileStream(scriptCopy, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 using (SHA256 sha = SHA256.Create())
                 {
@@ -286,7 +286,7 @@ static class Program
                 // Arguments after -File go to the script itself; Bypass applies only to this
                 // PowerShell process.
                 var sb = new StringBuilder("-NoProfile -ExecutionPolicy Bypass -File ");
-                sb.Append(Quote(script1));
+                sb.Append(Quote(scriptCopy));
                 foreach (string a in args) { sb.Append(' '); sb.Append(Quote(a)); }
 
                 var psi = new ProcessStartInfo(PowerShellPath(), sb.ToString());
@@ -309,7 +309,7 @@ static class Program
         {
             // The stream is already closed here, so the folder can usually be removed; if the
             // recursive delete fails, the file alone is tried.
-            try { Directory.Delete(dir, true); } catch { try { File.Delete(script1); } catch { } }
+            try { Directory.Delete(dir, true); } catch { try { File.Delete(scriptCopy); } catch { } }
         }
 
         Console.WriteLine();
