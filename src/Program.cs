@@ -43,8 +43,7 @@ static class Program
 
     static int Main(string[] argv)
     {
-        string title = "welnorix NemesIIS self-check " + BuildInfo.Version + "  -  " + "welnorix.com";
-        try { Console.Title = title; } catch { }
+        try { Console.Title = "welnorix NemesIIS self-check " + BuildInfo.Version + "  -  welnorix.com"; } catch { }
 
         bool pause = true;
         bool help = false;
@@ -145,7 +144,7 @@ static class Program
         string root = Environment.GetEnvironmentVariable("SystemRoot");
         if (string.IsNullOrEmpty(root)) root = @"C:\Windows";
         string sub = (Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess)
-            ? @"Sysnative" : @"System32";
+            ? "Sysnative" : "System32";
         return Path.Combine(root, sub + @"\WindowsPowerShell\v1.0\powershell.exe");
     }
 
